@@ -371,6 +371,10 @@ namespace TormeTor
                         _progress.Visible = false;
                         _btnScan.Enabled = true;
                         _status.Text = "清理完成";
+                        // This must run after _busy is cleared above, or StartScan would return at
+                        // once, and before the banner is set, since StartScan clears it. The rescan
+                        // refreshes every size after cleaning.
+                        StartScan();   // 再扫一次确认
                         if (freed > 0)
                         {
                             _banner.Text = string.Format("已释放 {0}，建议重启一次让系统回收", Bytes(freed));
@@ -382,9 +386,6 @@ namespace TormeTor
                             _banner.ForeColor = ColorTranslator.FromHtml("#B54708");
                         }
                         UpdateDisk();
-                        // This must run after _busy is cleared above, or StartScan would return at
-                        // once. The rescan refreshes every size after cleaning.
-                        StartScan();   // 再扫一次确认
                     });
                 }
                 catch { }

@@ -1,0 +1,8 @@
+namespace TormeTor
+{
+    public class LargeFile
+    {
+        public string Path;
+        public long Size;
+    }
+}
