@@ -30,6 +30,7 @@ namespace TormeTor
         volatile bool _busy;
         bool _scanned;
         long _lastFreed;
+        bool _bigBusy;
 
         public MainForm()
         {
@@ -67,8 +68,9 @@ namespace TormeTor
             _diskBarFill = new Panel { Location = new Point(0, 0), Size = new Size(1, 12), BackColor = ColorTranslator.FromHtml("#1668FF") };
             barBg.Controls.Add(_diskBarFill);
             disk.Controls.Add(barBg);
-            // The track keeps 24 px of padding on each side as the panel resizes.
-            disk.Resize += delegate { barBg.Width = disk.ClientSize.Width - 48; };
+            // The track keeps 24 px of padding on each side as the panel resizes, and the fill is
+            // worked out again for the new width.
+            disk.Resize += delegate { barBg.Width = disk.ClientSize.Width - 48; UpdateDisk(); };
 
             // ---- 标签页 ----
             _tabs = new TabControl { Dock = DockStyle.Fill, Font = new Font("Microsoft YaHei UI", 9.5f), Padding = new Point(16, 6) };
@@ -261,9 +263,10 @@ namespace TormeTor
                 {
                     // When the program is not elevated, categories that need admin and have a
                     // Special action are skipped rather than scanned. They are marked scanned with
-                    // size 0 and Denied = 1, so they never add to the selected total.
-                    if (c.Special != null && c.NeedAdmin && !Sys.IsAdmin()) { c.Size = 0; c.Scanned = true; c.Denied = 1; continue; }
-                    Engine.Scan(c, sw);
+                    // size 0 and Denied = 1, so they never add to the selected total, and their row
+                    // shows "—" like any other empty row.
+                    if (c.Special != null && c.NeedAdmin && !Sys.IsAdmin()) { c.Size = 0; c.Scanned = true; c.Denied = 1; }
+                    else Engine.Scan(c, sw);
                     // 更新界面上该项的大小
                     var captured = c;
                     try
@@ -396,6 +399,9 @@ namespace TormeTor
 
         void ScanLarge()
         {
+            // A second click while a scan runs is ignored, so two scans never both add their rows.
+            if (_bigBusy) return;
+            _bigBusy = true;
             _bigList.Items.Clear();
             _status.Text = "正在扫描大文件（只列出，不会自动删）…";
             Cursor = Cursors.WaitCursor;
@@ -409,7 +415,7 @@ namespace TormeTor
                 {
                     BeginInvoke((MethodInvoker)delegate
                     {
-                        Cursor = Cursors.Default;
+                        Cursor = Cursors.Default; _bigBusy = false;
                         foreach (var f in files)
                         {
                             var it = new ListViewItem(f.Path);
@@ -454,6 +460,7 @@ namespace TormeTor
             // moved.
             var ans = MessageBox.Show("以下文件将移到回收站（可恢复）：\r\n\r\n" + sb + "\r\n合计 " + Bytes(sum), "确认移入回收站", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
             if (ans != DialogResult.OK) return;
+            int failed = 0;
             foreach (ListViewItem it in _bigList.SelectedItems)
             {
                 var f = it.Tag as LargeFile;
@@ -465,9 +472,10 @@ namespace TormeTor
                     _bigList.Items.Remove(it);
                     Log.W("recycle " + f.Path);
                 }
+                else failed++;
             }
             UpdateDisk();
-            _status.Text = "已移到回收站，可在回收站恢复";
+            _status.Text = failed == 0 ? "已移到回收站，可在回收站恢复" : failed + " 个文件未能移到回收站（可能正在使用），仍留在列表中";
         }
 
         /// <summary>
