@@ -20,9 +20,10 @@ namespace TormeTor
             {
                 try
                 {
+                    DateTime now = DateTime.Now;
                     Directory.CreateDirectory(Dir);
-                    File.AppendAllText(Path.Combine(Dir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"),
-                        DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + msg + Environment.NewLine);
+                    File.AppendAllText(Path.Combine(Dir, now.ToString("yyyy-MM-dd") + ".log"),
+                        now.ToString("yyyy-MM-dd HH:mm:ss") + " " + msg + Environment.NewLine);
                 }
                 catch { }
             }
